@@ -1,0 +1,12 @@
+namespace EvteTo.Horizon.Agent.Performance
+{
+   /// <summary>
+   /// Category values are distinct bits.
+   /// </summary>
+   public enum PerformanceCagetories
+   {
+      None = 0x00,
+      Networking = 0x01,
+      EncoderCPU = 0x02,
+   }
+}

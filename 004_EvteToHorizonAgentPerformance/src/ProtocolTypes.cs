@@ -1,0 +1,28 @@
+using System.ComponentModel;
+
+using EvteTo.Horizon.Agent.Performance.Utility;
+
+namespace EvteTo.Horizon.Agent.Performance
+{
+   public enum ProtocolTypes
+   {
+      [Description("Not Supported")]
+      None,
+      [Description("PCoIP")]
+      [EnumKey("PCOIP", IgnoreCase = true)]
+      PCoIP,
+      [Description("Blast")]
+      [EnumKey("BLAST", IgnoreCase = true)]
+      Blast,
+      [Description("RDP")]
+      [EnumKey("RDP", IgnoreCase = true)]
+      RDP,
+
+      /// <summary>
+      /// int.MaxValue keeps this test value away from any real protocol value; it has no EnumKey,
+      /// so it is never matched from text.
+      /// </summary>
+      [Description("Blast Mockup")]
+      Mockup = int.MaxValue,
+   }
+}

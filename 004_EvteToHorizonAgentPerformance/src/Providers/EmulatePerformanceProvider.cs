@@ -1,0 +1,73 @@
+using System;
+using EvteTo.Horizon.Agent.Performance;
+using EvteTo.Horizon.Agent.Performance.Utility;
+
+namespace EvteTo.Horizon.Agent.Performance.Providers
+{
+    /// <summary>
+    /// Test provider that returns random data. Open always succeeds and Close does nothing, so it
+    /// never becomes unavailable.
+    /// </summary>
+    class EmulatePerformanceProvider : IPerformanceProvider
+    {
+        #region IPerformanceProvider Members
+
+        public ProtocolTypes Protocol { get { return ProtocolTypes.Mockup; } }
+
+        public bool Available { get; set; }
+
+        public void Close()
+        {
+        }
+
+        public bool CollectPerformanceData(ref PerformanceRawData rawData)
+        {
+            // Seeded from the millisecond part of the clock, so two calls within the same
+            // millisecond return identical samples.
+            Random rnd = new Random(System.DateTime.Now.Millisecond);
+
+            // Replaces Networking and Encoder entirely, so fields not set here are reset.
+            // Transport values are drawn from 0 to 2.
+            rawData.Networking = new NetworkingStatus
+            {
+                BrokerConnectionType = (TransportTypes)rnd.Next(0, 3),
+                PrimaryTransportType = (TransportTypes)rnd.Next(0, 3),
+                SecondaryTransportType = (TransportTypes)rnd.Next(0, 3),
+                EstimatedBandwidth = rnd.Next(0, 5000) * 1024,
+                RoundTrip = rnd.Next(0, 400)
+            };
+
+            // Set PacketLoss.
+            if (rawData.Networking.PrimaryTransportType.HasFlag(TransportTypes.UDP) ||
+                rawData.Networking.SecondaryTransportType.HasFlag(TransportTypes.UDP))
+            {
+                // Gives a loss fraction from 0 to 0.0499.
+                rawData.Networking.PacketLoss = rnd.Next(0, 500) * 0.0001;
+            }
+
+            // Throughput stays below the estimated bandwidth; when that bandwidth is 0, Next(0, 0)
+            // returns 0.
+            rawData.Networking.Throughput = rnd.Next(0, (int)(rawData.Networking.EstimatedBandwidth.Value));
+
+            float cpuUsage = (float)rnd.NextDouble();
+
+            rawData.Encoder = new EncoderStatus
+            {
+                Encoder = "NVIDIA H264",
+                SystemCPUUsage = cpuUsage,
+                CPUUsage = cpuUsage * (float)rnd.NextDouble(),
+                FramesPerSecond = (double)(rnd.Next(1, 100)),
+                AudioOn = rnd.NextDouble() > 0.5
+            };
+
+            return true;
+        }
+
+        public bool Open()
+        {
+            return true;
+        }
+
+        #endregion
+    }
+}
