@@ -60,7 +60,7 @@ namespace EvteTo.Horizon.Agent.Performance
             // current provider's, rebuilding the provider for that protocol.
             if (this.Session.Protocol != ProtocolTypes.Unknown && Session.Protocol != provider?.Protocol)
             {
-                TraceLog.TraceInformation("Protocol has changed from {0} to {1}", this.Session.Protocol, provider?.Protocol);
+                TraceLog.TraceInformation("Protocol has changed from {0} to {1}", provider?.Protocol, this.Session.Protocol);
                 this.Start();
             }
         }

@@ -24,5 +24,11 @@ namespace EvteTo.Horizon.Agent.Performance
       /// </summary>
       [Description("Blast Mockup")]
       Mockup = int.MaxValue,
+
+      /// <summary>
+      /// A protocol not known yet, apart from None, which is a known one that is not supported.
+      /// </summary>
+      [Description("Unknown")]
+      Unknown = -1,
    }
 }
