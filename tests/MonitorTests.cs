@@ -20,6 +20,7 @@ namespace EvteTo.Horizon.Tests
          Assert.Equal(80, config.BlastThresholdValues[PerformanceLevel.Error][PerformanceItem.RoundTrip]);
          Assert.Equal(0.02, config.BlastThresholdValues[PerformanceLevel.Warning][PerformanceItem.PacketLoss], 10);
          Assert.Equal(1500000, config.BlastThresholdValues[PerformanceLevel.Warning][PerformanceItem.Bandwidth]);
+         Assert.True(config.IsNotificationEnabled);
          Assert.Equal(100, config.PCoIPThresholdValues[PerformanceLevel.Warning][PerformanceItem.RoundTrip]);
          Assert.Equal(0.005, config.PCoIPThresholdValues[PerformanceLevel.Warning][PerformanceItem.PacketLoss], 10);
       }

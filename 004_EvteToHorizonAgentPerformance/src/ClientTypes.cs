@@ -36,5 +36,11 @@ namespace EvteTo.Horizon.Agent.Performance
       [Description("Chrome Native")]
       [EnumKey("Chrome Native", IgnoreCase = true)]
       ChromeNative,
+      [Description("Wyse Cloud")]
+      WyseCloud,
+      [Description("Wyse Tera")]
+      WyseTera,
+      [Description("Wyse Thin")]
+      WyseThin,
    }
 }

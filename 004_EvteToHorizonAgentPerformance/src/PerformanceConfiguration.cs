@@ -128,13 +128,13 @@ namespace EvteTo.Horizon.Agent.Performance
         }
 
         /// <summary>
-        /// This GPO is not implemented yet. Always NOT enable Notification
+        /// Notifications are enabled by a non-zero EnableNotifications policy.
         /// </summary>
         public bool IsNotificationEnabled
         {
             get
             {
-                return false;
+                return ConvertToInt(GPO_EnableNotifications) != 0;
             }
         }
 

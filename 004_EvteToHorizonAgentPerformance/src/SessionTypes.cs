@@ -17,5 +17,7 @@ namespace EvteTo.Horizon.Agent.Performance
       [Description("Application")]
       [EnumKey("APPLICATION", IgnoreCase = true)]
       Application,
+      [Description("Remote")]
+      Remote,
    }
 }

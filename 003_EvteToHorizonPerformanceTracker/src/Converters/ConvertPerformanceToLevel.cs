@@ -70,7 +70,7 @@ namespace EvteTo.Horizon.PerformanceTracker.Converters
          {
             var pItem = (PerformanceItem)item;
             // Unknown is never listed, even when its flag tests as set.
-            if (pItem == PerformanceItem.Unknown)
+            if (pItem == PerformanceItem.None)
             {
                continue;
             }
@@ -96,7 +96,7 @@ namespace EvteTo.Horizon.PerformanceTracker.Converters
          var result = string.Empty;
          switch (item)
          {
-            case PerformanceItem.EstimatedBandwidth:
+            case PerformanceItem.Bandwidth:
                result = Properties.Resources.Performance_Item_EstimatedBandwidth;
                break;
             case PerformanceItem.PacketLoss:

@@ -19,7 +19,7 @@ namespace EvteTo.Horizon.PerformanceTracker.Converters
          var imgPath = string.Empty;
          switch (status)
          {
-            case ProtocolTypes.Pcoip:
+            case ProtocolTypes.PCoIP:
                imgPath = "/Resources/PCoIP.png";
                break;
             case ProtocolTypes.Unknown:

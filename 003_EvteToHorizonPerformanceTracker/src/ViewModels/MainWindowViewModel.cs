@@ -97,7 +97,7 @@ namespace EvteTo.Horizon.PerformanceTracker.ViewModels
                 string configValue = ConfigurationManager.AppSettings.Get("debugMode");
                 if (configValue != null && Boolean.Parse(configValue))
                 {
-                    session.Protocol = ProtocolTypes.DebugMode;
+                    session.Protocol = ProtocolTypes.Mockup;
                 }
             }
             catch (Exception e)
