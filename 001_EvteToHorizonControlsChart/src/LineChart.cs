@@ -137,6 +137,15 @@ namespace EvteTo.Horizon.Controls.Chart
       }
 
       /// <summary>
+      /// The plot area is drawn above the axis, so it is drawn again when the axis's height changes.
+      /// </summary>
+      protected override void OnChildDesiredSizeChanged(UIElement child)
+      {
+         base.OnChildDesiredSizeChanged(child);
+         InvalidateVisual();
+      }
+
+      /// <summary>
       /// Draws the series over the plot area: X from the newest point back by XRange, Y as the
       /// range mode says.
       /// </summary>

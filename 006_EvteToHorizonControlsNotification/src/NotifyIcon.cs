@@ -3,6 +3,7 @@ using System.IO;
 using System.Windows;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
+using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using Forms = System.Windows.Forms;
@@ -78,16 +79,21 @@ namespace EvteTo.Horizon.Controls.Notification
       public bool IsDisposed { get; private set; }
 
       /// <summary>
-      /// Shows a balloon with the bound title and text for the given time.
+      /// Shows a balloon with the bound title and text for the given time; the title stands for an
+      /// empty text, since the tray shows no balloon without one.
       /// </summary>
       public void ShowCustomBalloonTip(int milliseconds)
       {
-         if (IsDisposed || string.IsNullOrEmpty(BalloonText))
+         // A source changed on another thread reaches the bindings later; the balloon reads it now.
+         GetBindingExpression(BalloonTitleProperty)?.UpdateTarget();
+         GetBindingExpression(BalloonTextProperty)?.UpdateTarget();
+         var text = string.IsNullOrEmpty(BalloonText) ? BalloonTitle : BalloonText;
+         if (IsDisposed || string.IsNullOrEmpty(text))
          {
             return;
          }
 
-         notifyIcon.ShowBalloonTip(milliseconds, BalloonTitle ?? string.Empty, BalloonText, Forms.ToolTipIcon.None);
+         notifyIcon.ShowBalloonTip(milliseconds, BalloonTitle ?? string.Empty, text, Forms.ToolTipIcon.None);
       }
 
       private static void OnIconSourceChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
@@ -145,6 +151,13 @@ namespace EvteTo.Horizon.Controls.Notification
          ContextMenu.DataContext = DataContext;
          ContextMenu.Placement = PlacementMode.MousePoint;
          ContextMenu.IsOpen = true;
+
+         // The menu closes on a click elsewhere only when its window is in the foreground.
+         var source = PresentationSource.FromVisual(ContextMenu) as HwndSource;
+         if (source != null)
+         {
+            SetForegroundWindow(source.Handle);
+         }
       }
 
       private void OnDoubleClick(object sender, EventArgs e)
@@ -174,5 +187,8 @@ namespace EvteTo.Horizon.Controls.Notification
 
       [System.Runtime.InteropServices.DllImport("user32.dll", SetLastError = true)]
       private static extern bool DestroyIcon(IntPtr handle);
+
+      [System.Runtime.InteropServices.DllImport("user32.dll")]
+      private static extern bool SetForegroundWindow(IntPtr handle);
    }
 }
