@@ -10,6 +10,8 @@ namespace EvteTo.Horizon.Agent.Performance.Providers
     /// </summary>
     class EmulatePerformanceProvider : IPerformanceProvider
     {
+        private readonly Random random = new Random();
+
         #region IPerformanceProvider Members
 
         public ProtocolTypes Protocol { get { return ProtocolTypes.Mockup; } }
@@ -22,9 +24,9 @@ namespace EvteTo.Horizon.Agent.Performance.Providers
 
         public bool CollectPerformanceData(ref PerformanceRawData rawData)
         {
-            // Seeded from the millisecond part of the clock, so two calls within the same
-            // millisecond return identical samples.
-            Random rnd = new Random(System.DateTime.Now.Millisecond);
+            // One generator for all calls: ticks a whole number of seconds apart fall on the same
+            // millisecond, so a generator seeded from it per call repeated the same sample.
+            Random rnd = random;
 
             // Replaces Networking and Encoder entirely, so fields not set here are reset.
             // Transport values are drawn from 0 to 2.
