@@ -17,10 +17,5 @@ namespace EvteTo.Horizon.Controls.Chart
       public AxisTickType TickType { get; set; } = AxisTickType.Outside;
 
       public IDataFormat Format { get; set; }
-
-      /// <summary>
-      /// Handed to the format with each value.
-      /// </summary>
-      public string FormatParameter { get; set; }
    }
 }

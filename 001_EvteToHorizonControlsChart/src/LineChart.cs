@@ -56,11 +56,6 @@ namespace EvteTo.Horizon.Controls.Chart
          this.Series = new FreezableCollection<DataSeries>();
       }
 
-      public ChartType ChartType
-      {
-         get { return ChartType.Line; }
-      }
-
       public FreezableCollection<DataSeries> Series
       {
          get { return (FreezableCollection<DataSeries>)GetValue(SeriesProperty); }
@@ -154,7 +149,6 @@ namespace EvteTo.Horizon.Controls.Chart
          var series = (Series ?? new FreezableCollection<DataSeries>()).Where(s => s.Points != null).ToList();
          var points = series.SelectMany(s => s.Points).ToList();
          var plot = new Rect(LabelMargin, TopMargin, Math.Max(0, RenderSize.Width - LabelMargin), Math.Max(0, RenderSize.Height - TopMargin - xAxis.DesiredSize.Height));
-         dc.DrawRectangle(Brushes.Transparent, null, new Rect(RenderSize));
 
          double xMax = points.Count > 0 ? points.Max(p => p.XValue) : 0;
          double xMin = xMax - XRange;

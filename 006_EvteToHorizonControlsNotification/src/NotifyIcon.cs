@@ -76,7 +76,7 @@ namespace EvteTo.Horizon.Controls.Notification
          set { SetValue(DoubleClickCommandProperty, value); }
       }
 
-      public bool IsDisposed { get; private set; }
+      private bool IsDisposed { get; set; }
 
       /// <summary>
       /// Shows a balloon with the bound title and text for the given time; the title stands for an

@@ -12,7 +12,7 @@ namespace EvteTo.Horizon.Common.MVVM
 
       public RelayCommand(Action<object> execute)
       {
-         this.execute = execute ?? throw new ArgumentNullException(nameof(execute));
+         this.execute = execute;
       }
 
       public event EventHandler CanExecuteChanged

@@ -13,6 +13,7 @@ namespace EvteTo.Horizon.Controls.Chart.Elements.Axes
    {
       private const double TickLength = 4;
       private const double LabelGap = 2;
+      private const double FontSize = 10;
       private static readonly Pen AxisPen = CreatePen();
 
       public ChartAxisDrawingVisual(Orientation orientation)
@@ -25,10 +26,6 @@ namespace EvteTo.Horizon.Controls.Chart.Elements.Axes
       public double ActualWidth { get; private set; }
 
       public double ActualHeight { get; private set; }
-
-      public Brush Foreground { get; set; } = Brushes.Black;
-
-      public double FontSize { get; set; } = 10;
 
       /// <summary>
       /// Draws the axis over the given length: left to right when horizontal, bottom to top when
@@ -69,8 +66,8 @@ namespace EvteTo.Horizon.Controls.Chart.Elements.Axes
                   dc.DrawLine(AxisPen, new Point(-outside, length - offset), new Point(inside, length - offset));
                }
 
-               string label = axis.Format != null ? axis.Format.Format(axis.FormatParameter, value, axis.Maximum) : value.ToString("0.##", CultureInfo.CurrentCulture);
-               var text = new FormattedText(label, CultureInfo.CurrentCulture, FlowDirection.LeftToRight, typeface, FontSize, Foreground, pixelsPerDip);
+               string label = axis.Format != null ? axis.Format.Format(null, value, axis.Maximum) : value.ToString("0.##", CultureInfo.CurrentCulture);
+               var text = new FormattedText(label, CultureInfo.CurrentCulture, FlowDirection.LeftToRight, typeface, FontSize, Brushes.Black, pixelsPerDip);
                if (horizontal)
                {
                   // The first and last labels are kept within the axis's length.
