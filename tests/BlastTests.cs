@@ -100,7 +100,7 @@ namespace EvteTo.Horizon.Tests
       public void WaveDllDirectoryComesFromTheConfigThenTheRegistryThenTheDefault()
       {
          var configFile = typeof(WaveEnvironment).Assembly.Location + ".config";
-         var suffix = Environment.Is64BitOperatingSystem ? WaveEnvironment.X64_WAVE_PATH : WaveEnvironment.X86_WAVE_PATH;
+         var suffix = Environment.Is64BitProcess ? WaveEnvironment.X64_WAVE_PATH : WaveEnvironment.X86_WAVE_PATH;
          try
          {
             using (new MachineValue(BlastKey, "InstallPath", null))
