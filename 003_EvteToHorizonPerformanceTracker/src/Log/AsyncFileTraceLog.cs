@@ -250,9 +250,9 @@ namespace EvteTo.Horizon.PerformanceTracker.Log
             // Backslashes are escaped before line breaks and tabs, so each message stays on one
             // line and can be unescaped unambiguously.
             var composedMessage = string.Format("{0} {1}", time.ToString("yyyy/MM/dd HH:mm:ss.fff"), message.Replace(@"\", @"\\").Replace("\r", @"\r").Replace("\n", @"\n").Replace("\t", @"\t"));
-            // After disposal messages go to Trace instead of being queued, since no worker is left
-            // to drain the queue.
-            if (this.IsDisposed)
+            // After disposal, or when no log directory could be had, messages go to Trace instead of
+            // being queued, since no worker is there to drain the queue.
+            if (this.IsDisposed || this.LogDirectory == null)
             {
                 Trace.WriteLine(composedMessage);
                 return;

@@ -6,8 +6,8 @@ namespace EvteTo.Horizon.PerformanceTracker.Log
     internal static class FileSystemUtility
     {
         /// <summary>
-        /// Returns true only when the last matching rule, inherited rules included, is an Allow
-        /// rule that grants every requested right.
+        /// Returns true only when the last matching rule of the current user or one of its groups,
+        /// inherited rules included, is an Allow rule that grants every requested right.
         /// </summary>
         internal static bool HasDirectoryPermission(string path, FileSystemRights rights)
         {
@@ -26,8 +26,12 @@ namespace EvteTo.Horizon.PerformanceTracker.Log
                 return false;
 
             var allow = false;
+            var identity = WindowsIdentity.GetCurrent();
             foreach (FileSystemAccessRule accessRule in authorizationRuleCollection)
             {
+                if (accessRule.IdentityReference != identity.User && !identity.Groups.Contains(accessRule.IdentityReference))
+                    continue;
+
                 if ((rights & accessRule.FileSystemRights) == rights)
                 {
                     if (accessRule.AccessControlType == AccessControlType.Deny)

@@ -327,8 +327,7 @@ namespace EvteTo.Horizon.PerformanceTracker.ViewModels
             }
 
             lastNotifiedTime = now;
-            // If notifyIcon exists but has no associated object yet, this line throws.
-            notifyIcon?.AssociatedObject.ShowCustomBalloonTip(PerfMon.Configuration.NotificationsAutoHideTime);
+            notifyIcon?.AssociatedObject?.ShowCustomBalloonTip(PerfMon.Configuration.NotificationsAutoHideTime);
         }
 
         /// <summary>
