@@ -1,4 +1,6 @@
+using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Threading;
 using EvteTo.Horizon.Agent.Performance;
 using Xunit;
@@ -23,6 +25,20 @@ namespace EvteTo.Horizon.Tests
          Assert.True(config.IsNotificationEnabled);
          Assert.Equal(100, config.PCoIPThresholdValues[PerformanceLevel.Warning][PerformanceItem.RoundTrip]);
          Assert.Equal(0.005, config.PCoIPThresholdValues[PerformanceLevel.Warning][PerformanceItem.PacketLoss], 10);
+
+         // A locale with a decimal comma reads the loss default "0.5" and the registry's "1.5" alike.
+         var culture = CultureInfo.CurrentCulture;
+         CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+         try
+         {
+            var commaConfig = (PerformanceConfiguration)Activator.CreateInstance(typeof(PerformanceConfiguration), true);
+            Assert.Equal(0.005, commaConfig.PCoIPThresholdValues[PerformanceLevel.Warning][PerformanceItem.PacketLoss], 10);
+            Assert.Equal(0.015, commaConfig.PCoIPThresholdValues[PerformanceLevel.Error][PerformanceItem.PacketLoss], 10);
+         }
+         finally
+         {
+            CultureInfo.CurrentCulture = culture;
+         }
       }
 
       [Fact]

@@ -21,6 +21,7 @@ namespace EvteTo.Horizon.Tests
          { OptionKey, "WarningBlastLatencyValue", "40" },
          { OptionKey, "DataCollectionFrequency", "1" },
          { OptionKey, "WarningBlastLossValue", "not a number" },
+         { OptionKey, "ErrorPCoIPLossValue", "1.5" },
       };
 
       public PolicyFixture()

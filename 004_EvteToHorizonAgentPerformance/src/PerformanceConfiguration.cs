@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using Microsoft.Win32;
 using EvteTo.Horizon.Common.TraceLog;
 
@@ -231,9 +232,11 @@ namespace EvteTo.Horizon.Agent.Performance
         {
             var gpo = policies[key];
             double v = 0; // Default value
-            if (gpo.Value != null && double.TryParse(gpo.Value.ToString(), out v))
+            // Policy text is read with the invariant culture, so "0.5" means one half whatever
+            // the locale's decimal separator.
+            if (gpo.Value != null && double.TryParse(gpo.Value.ToString(), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out v))
                 return v;
-            return Convert.ToDouble(gpo.DefaultValue);
+            return Convert.ToDouble(gpo.DefaultValue, CultureInfo.InvariantCulture);
         }
 
         private class GPO

@@ -267,6 +267,9 @@ namespace EvteTo.Horizon.Agent.Performance
             {
                 if (disposing)
                 {
+                    // A monitor disposed without Stop still waits for its collection and closes
+                    // its provider.
+                    Stop();
                     // The monitor disposes the session it was given, so the caller must not go on
                     // using that session.
                     session?.Dispose();

@@ -33,6 +33,11 @@ namespace EvteTo.Horizon.Agent.Performance.Providers
         public void Close()
         {
             wave.CloseWave();
+            // The counters are released so a reopen that finds no process instance leaves them unset.
+            CPUUsage?.Dispose();
+            RAMUsage?.Dispose();
+            SystemCPUUsage?.Dispose();
+            CPUUsage = RAMUsage = SystemCPUUsage = null;
 
             Available = false;
 

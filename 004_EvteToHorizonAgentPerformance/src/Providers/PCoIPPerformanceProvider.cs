@@ -37,7 +37,11 @@ namespace EvteTo.Horizon.Agent.Performance.Providers
 
         public void Close()
         {
-            // Only clears the flag; the pipe and counters are kept.
+            // The pipe is kept; the counters are released so Open creates them afresh.
+            CPUUsage?.Dispose();
+            RAMUsage?.Dispose();
+            SystemCPUUsage?.Dispose();
+            CPUUsage = RAMUsage = SystemCPUUsage = null;
             Available = false;
 
             TraceLog.TraceInformation("PCoIP performance provider was closed successfully.");

@@ -116,6 +116,12 @@ namespace EvteTo.Horizon.Agent.Performance.Utility
                   // Notify the registry was created
                   RegistryKeyChangedEvent?.Invoke(this, new RegistryKeyChangedEventArgs(e.NewEvent, RegistryKeyChangedEventArgs.RegistryAction.Created));
                }
+               else
+               {
+                  // A key between the current one and KeyPath may have been created, so the
+                  // watcher moves down to the nearest existing key.
+                  this.Restart();
+               }
             }
 
             return;
@@ -232,12 +238,11 @@ namespace EvteTo.Horizon.Agent.Performance.Utility
       }
 
       /// <summary>
-      /// This hides rather than overrides the base Dispose, so the opened key is released only when
-      /// the call is made through this type.
+      /// Overrides the base Dispose, so the opened key is released however the watcher is disposed.
       /// </summary>
-      public new void Dispose()
+      protected override void Dispose(bool disposing)
       {
-         base.Dispose();
+         base.Dispose(disposing);
          
          if (this.Key != null)
          {
