@@ -24,19 +24,19 @@ namespace EvteTo.Horizon.Agent.Performance
         {
             new EvaluationItem
             {
-                Category = PerformanceCagetories.Networking,
+                Category = PerformanceCategories.Networking,
                 Item = PerformanceItem.Bandwidth,
                 IsWorseThan = (d, t) => (d.Networking.EstimatedBandwidth < t) & d.Networking.EstimatedBandwidth.HasValue
             },
             new EvaluationItem
             {
-                Category = PerformanceCagetories.Networking,
+                Category = PerformanceCategories.Networking,
                 Item = PerformanceItem.PacketLoss,
                 IsWorseThan = (d, t) => (d.Networking.PacketLoss > t) & d.Networking.PacketLoss.HasValue
             },
             new EvaluationItem
             {
-                Category = PerformanceCagetories.Networking,
+                Category = PerformanceCategories.Networking,
                 Item = PerformanceItem.RoundTrip,
                 IsWorseThan = (d, t) => (d.Networking.RoundTrip > t) & d.Networking.RoundTrip.HasValue
             }
@@ -61,7 +61,7 @@ namespace EvteTo.Horizon.Agent.Performance
 
         class EvaluationItem
         {
-            public PerformanceCagetories Category { get; set; }
+            public PerformanceCategories Category { get; set; }
             public PerformanceItem Item { get; set; }
             public Func<PerformanceRawData, double, bool> IsWorseThan { get; set; }
 

@@ -49,10 +49,10 @@ namespace EvteTo.Horizon.Agent.Performance
     /// </summary>
     public class Performance
     {
-        private Dictionary<PerformanceCagetories, PerformanceCategory> categories = new Dictionary<PerformanceCagetories, PerformanceCategory>();
+        private Dictionary<PerformanceCategories, PerformanceCategory> categories = new Dictionary<PerformanceCategories, PerformanceCategory>();
         private PerformanceRawData data = new PerformanceRawData();
 
-        public Dictionary<PerformanceCagetories, PerformanceCategory> Categories
+        public Dictionary<PerformanceCategories, PerformanceCategory> Categories
         {
             get { return categories; }
         }
@@ -79,7 +79,7 @@ namespace EvteTo.Horizon.Agent.Performance
         /// Creates the category as Unknown on first use, so evaluators can raise its level without
         /// checking first.
         /// </summary>
-        public PerformanceCategory GetCategory(PerformanceCagetories category)
+        public PerformanceCategory GetCategory(PerformanceCategories category)
         {
             if (!Categories.ContainsKey(category))
             {

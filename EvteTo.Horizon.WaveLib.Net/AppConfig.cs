@@ -48,7 +48,7 @@ namespace EvteTo.Horizon.WaveLib.Net {
       /// Returns an empty string, never null, when the configuration is null, the key is absent or
       /// the value is empty, so callers need only an IsNullOrEmpty check.
       /// </summary>
-      public static string GetAppSeting(Configuration config, string key) {
+      public static string GetAppSetting(Configuration config, string key) {
          if (config == null) {
             return string.Empty;
          }
@@ -64,10 +64,10 @@ namespace EvteTo.Horizon.WaveLib.Net {
          return string.Empty;
       }
 
-      public static string GetAppSeting(string key) {
+      public static string GetAppSetting(string key) {
          // GetCallingAssembly picks the config of whoever called this overload, so calling it
          // through another helper changes which config file is read.
-         return GetAppSeting(GetConfiguration(Assembly.GetCallingAssembly(), ConfigurationUserLevel.None), key);
+         return GetAppSetting(GetConfiguration(Assembly.GetCallingAssembly(), ConfigurationUserLevel.None), key);
       }
    }
 }

@@ -56,7 +56,7 @@ namespace EvteTo.Horizon.WaveLib.Net {
         private static string GetWaveDllDirectoryFromConfig() {
             string waveDllPath = "";
             // Load the wave dll directory suffix from main configuration
-            string exeDirSuffix = AppConfig.GetAppSeting(Environment.Is64BitProcess ? X64_WAVE_PATH : X86_WAVE_PATH);
+            string exeDirSuffix = AppConfig.GetAppSetting(Environment.Is64BitProcess ? X64_WAVE_PATH : X86_WAVE_PATH);
             if (!String.IsNullOrEmpty(exeDirSuffix)) {
                 // A relative suffix is resolved against the calling assembly's folder, e.g.
                 // "C:\app" with "wave" gives "C:\app\wave".

@@ -37,7 +37,7 @@ namespace EvteTo.Horizon.Tests
          var error = Evaluate(400000, null, 150);
          Assert.Equal(PerformanceLevel.Error, error.Level);
          Assert.Equal(PerformanceItem.Bandwidth, error.Item);
-         Assert.Equal(PerformanceItem.RoundTrip, error.GetCategory(PerformanceCagetories.Networking).GetItem(PerformanceLevel.Warning));
+         Assert.Equal(PerformanceItem.RoundTrip, error.GetCategory(PerformanceCategories.Networking).GetItem(PerformanceLevel.Warning));
 
          var missing = Evaluate(null, null, null);
          Assert.Equal(PerformanceLevel.Good, missing.Level);
@@ -51,12 +51,12 @@ namespace EvteTo.Horizon.Tests
          Assert.Equal(PerformanceLevel.Unknown, perf.Level);
          Assert.Equal(PerformanceItem.None, perf.Item);
 
-         var networking = perf.GetCategory(PerformanceCagetories.Networking);
+         var networking = perf.GetCategory(PerformanceCategories.Networking);
          networking.Level = PerformanceLevel.Warning;
          networking.AddItem(PerformanceLevel.Warning, PerformanceItem.RoundTrip);
          Assert.Equal(PerformanceItem.RoundTrip, perf.Item);
 
-         var encoder = perf.GetCategory(PerformanceCagetories.EncoderCPU);
+         var encoder = perf.GetCategory(PerformanceCategories.EncoderCPU);
          encoder.Level = PerformanceLevel.Error;
          encoder.AddItem(PerformanceLevel.Error, PerformanceItem.EncoderCPU);
          encoder.AddItem(PerformanceLevel.Error, PerformanceItem.SystemCPU);

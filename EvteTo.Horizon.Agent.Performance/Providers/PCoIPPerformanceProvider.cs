@@ -14,7 +14,7 @@ namespace EvteTo.Horizon.Agent.Performance.Providers
     public class PCoIPPerformanceProvider : IPerformanceProvider
     {
         const string NetworkCategory = @"PCoIP Session Network Statistics";
-        const string ImangingCategory = @"PCoIP Session Imaging Statistics";
+        const string ImagingCategory = @"PCoIP Session Imaging Statistics";
         const string GeneralCategory = @"PCoIP Session General Statistics";
 
         PCoIPPipe pcoipPipe = new PCoIPPipe();

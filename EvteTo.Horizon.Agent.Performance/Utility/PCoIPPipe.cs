@@ -241,7 +241,7 @@ namespace EvteTo.Horizon.Agent.Performance.Utility
       /// For example, a 128000 byte change over 1000ms gives 1000; a zero interval gives 0 rather
       /// than dividing by zero.
       /// </summary>
-      private long CalulateDifferenceRate(ulong currentValue, ulong lastValue, ulong elapsedMilliseconds)
+      private long CalculateDifferenceRate(ulong currentValue, ulong lastValue, ulong elapsedMilliseconds)
       {
          long rate = 0;
 
@@ -294,8 +294,8 @@ namespace EvteTo.Horizon.Agent.Performance.Utility
          var data = MarshalToPerfData(buffer, size);
 
          // Update Network statistics (Bandwidth, PacketLoss, Latency)
-         RX = CalulateDifferenceRate(data.counter_data.general_data.bytes_received, LastBytesReceived, (ulong)stopwatch.ElapsedMilliseconds);
-         TX = CalulateDifferenceRate(data.counter_data.general_data.bytes_sent, LastBytesSent, (ulong)stopwatch.ElapsedMilliseconds);
+         RX = CalculateDifferenceRate(data.counter_data.general_data.bytes_received, LastBytesReceived, (ulong)stopwatch.ElapsedMilliseconds);
+         TX = CalculateDifferenceRate(data.counter_data.general_data.bytes_sent, LastBytesSent, (ulong)stopwatch.ElapsedMilliseconds);
          EstimatedBandwidth = (double)data.counter_data.network_data.tx_bw_active_limit_kbitps;
          PacketLoss = (double)data.counter_data.network_data.rx_packet_loss;
          RoundTrip = (double)data.counter_data.network_data.round_trip_latency_ms;

@@ -83,18 +83,18 @@ namespace EvteTo.Horizon.Agent.Performance.Utility
       private void RegistryEventArrived(object sender, EventArrivedEventArgs e)
       {
          // want to make sure the key still exists, so first open it
-         Boolean keyChanged = true;
-         var hive = Hive?.OpenSubKey(currentKeyPath);
-         if (hive != null)
+         Boolean keyMissing = true;
+         var key = Hive?.OpenSubKey(currentKeyPath);
+         if (key != null)
          {
-            keyChanged = false;
-            hive.Close();
+            keyMissing = false;
+            key.Close();
          }
 
          // Handle the situations that the parent keys ere created or deleted
          if (0 != string.Compare(KeyPath, currentKeyPath, true))
          {
-            if (keyChanged)
+            if (keyMissing)
             {
                TraceLog.TraceInformation("The current registry key '{0}' was deleted or can't read.", currentKeyPath);
 
@@ -104,11 +104,11 @@ namespace EvteTo.Horizon.Agent.Performance.Utility
             else
             {
                // If the current key exists, we restart the watcher to find KeyPath exist or not
-               hive = Hive.OpenSubKey(KeyPath);
-               if (hive != null)
+               key = Hive.OpenSubKey(KeyPath);
+               if (key != null)
                {
                   // Current parent key is not the final one, the final key was created
-                  hive.Close();
+                  key.Close();
 
                   TraceLog.TraceInformation("The registry key '{0}' was created.", KeyPath);
                   this.Restart();
@@ -129,7 +129,7 @@ namespace EvteTo.Horizon.Agent.Performance.Utility
 
          // The watched key is the target itself and it can no longer be opened, so it is reported
          // as deleted and the watcher falls back to a parent key.
-         if (keyChanged)
+         if (keyMissing)
          {
             // The final key was deleted
             TraceLog.TraceInformation("The registry key '{0}' was deleted or can't read.", KeyPath);

@@ -288,11 +288,11 @@ namespace EvteTo.Horizon.PerformanceTracker.ViewModels
 
             // Metric 49 is the value passed to GetSystemMetrics for the small-icon width.
             const int smallIconMetric = 49;
-            var Size = WindowsAPI.GetSystemMetrics(smallIconMetric);
+            var smallIconSize = WindowsAPI.GetSystemMetrics(smallIconMetric);
 
             // SingleOrDefault throws if the icon file has two frames of the same width; with no
             // exact match the smallest frame is used.
-            var bestMatch = iconDecoder.Frames.SingleOrDefault(f => f.Width == Size);
+            var bestMatch = iconDecoder.Frames.SingleOrDefault(f => f.Width == smallIconSize);
             if (bestMatch == null)
                 bestMatch = iconDecoder.Frames.OrderBy(f => f.Width).First();
 

@@ -3,7 +3,7 @@ namespace EvteTo.Horizon.Agent.Performance
    /// <summary>
    /// Category values are distinct bits.
    /// </summary>
-   public enum PerformanceCagetories
+   public enum PerformanceCategories
    {
       None = 0x00,
       Networking = 0x01,
