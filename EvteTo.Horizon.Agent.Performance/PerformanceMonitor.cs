@@ -114,7 +114,7 @@ namespace EvteTo.Horizon.Agent.Performance
             };
             // The setting is in seconds and the timer expects milliseconds; the default of 5 gives
             // 5000.
-            timer.Interval = (double)(Configuration.DataCollectionFrequency * 1000);
+            timer.Interval = Configuration.DataCollectionFrequency * 1000;
             TraceLog.TraceInformation("Performance CollectPerformance Timer is set to {0}", timer.Interval);
         }
 

@@ -284,7 +284,7 @@ namespace EvteTo.Horizon.WaveLib.Net
         }
 
         public bool GetDisplayStatus(ref BlastDisplayStatus status) {
-            return GetWaveStatus<BlastDisplayStatus>(WaveComponentID.BLAST_AGENT_DISPLAY, ref status);
+            return GetWaveStatus(WaveComponentID.BLAST_AGENT_DISPLAY, ref status);
         }    
     }
 }

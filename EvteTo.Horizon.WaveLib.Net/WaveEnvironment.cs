@@ -42,7 +42,7 @@ namespace EvteTo.Horizon.WaveLib.Net {
             using (RegistryKey key = Registry.LocalMachine.OpenSubKey(BLAST_REGISTRY)) {
                 if (key != null) {
                     // The cast throws if InstallPath is stored as a non-string value.
-                    waveDllPath             = (string)key.GetValue("InstallPath");
+                    waveDllPath             = (string)key.GetValue(BLAST_REGISTRY_INSTALL_KEY);
                     if (!String.IsNullOrEmpty(waveDllPath)) {
                         TraceLog.TraceInformation("{0}: App config was defined, wave dll path {1} was used.",
                                            MethodBase.GetCurrentMethod().Name, waveDllPath);

@@ -132,7 +132,7 @@ namespace EvteTo.Horizon.Agent.Performance.Providers
 
             // Bytes to bits.
             rawData.Networking.Throughput = encoderStatus.throughput * 8;
-            rawData.Encoder.AudioOn = encoderStatus.audioOn == 0 ? false : true;
+            rawData.Encoder.AudioOn = encoderStatus.audioOn != 0;
             rawData.Encoder.AudioStarted = encoderStatus.audioStarted;
             rawData.Encoder.Bandwidth = encoderStatus.bandwidth;
 
@@ -147,10 +147,10 @@ namespace EvteTo.Horizon.Agent.Performance.Providers
                 return false;
             }
 
-            // A zero protocol value is always reported as 1 instead of being cast as 0.
-            rawData.Networking.PrimaryTransportType = (TransportTypes)(transportStatus.primaryProtocol == 0 ? 1 : transportStatus.primaryProtocol);
-            rawData.Networking.SecondaryTransportType = (TransportTypes)(transportStatus.secondaryProtocol == 0 ? 1 : transportStatus.secondaryProtocol);
-            rawData.Networking.BrokerConnectionType = (TransportTypes)(transportStatus.brokerProtocol == 0 ? 1 : transportStatus.brokerProtocol);
+            // A zero protocol value is always reported as TCP instead of being cast as None.
+            rawData.Networking.PrimaryTransportType = transportStatus.primaryProtocol == 0 ? TransportTypes.TCP : (TransportTypes)transportStatus.primaryProtocol;
+            rawData.Networking.SecondaryTransportType = transportStatus.secondaryProtocol == 0 ? TransportTypes.TCP : (TransportTypes)transportStatus.secondaryProtocol;
+            rawData.Networking.BrokerConnectionType = transportStatus.brokerProtocol == 0 ? TransportTypes.TCP : (TransportTypes)transportStatus.brokerProtocol;
 
             Wave.BlastVNCSessionStatus sessionStatus = new Wave.BlastVNCSessionStatus();
 

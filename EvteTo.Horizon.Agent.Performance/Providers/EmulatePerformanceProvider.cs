@@ -10,6 +10,10 @@ namespace EvteTo.Horizon.Agent.Performance.Providers
     /// </summary>
     class EmulatePerformanceProvider : IPerformanceProvider
     {
+        /// <summary>
+        /// One generator for all calls: ticks a whole number of seconds apart fall on the same
+        /// millisecond, so a generator seeded from it per call repeated the same sample.
+        /// </summary>
         private readonly Random random = new Random();
 
         #region IPerformanceProvider Members
@@ -24,19 +28,15 @@ namespace EvteTo.Horizon.Agent.Performance.Providers
 
         public bool CollectPerformanceData(ref PerformanceRawData rawData)
         {
-            // One generator for all calls: ticks a whole number of seconds apart fall on the same
-            // millisecond, so a generator seeded from it per call repeated the same sample.
-            Random rnd = random;
-
             // Replaces Networking and Encoder entirely, so fields not set here are reset.
             // Transport values are drawn from 0 to 2.
             rawData.Networking = new NetworkingStatus
             {
-                BrokerConnectionType = (TransportTypes)rnd.Next(0, 3),
-                PrimaryTransportType = (TransportTypes)rnd.Next(0, 3),
-                SecondaryTransportType = (TransportTypes)rnd.Next(0, 3),
-                EstimatedBandwidth = rnd.Next(0, 5000) * 1024,
-                RoundTrip = rnd.Next(0, 400)
+                BrokerConnectionType = (TransportTypes)random.Next(0, 3),
+                PrimaryTransportType = (TransportTypes)random.Next(0, 3),
+                SecondaryTransportType = (TransportTypes)random.Next(0, 3),
+                EstimatedBandwidth = random.Next(0, 5000) * 1024,
+                RoundTrip = random.Next(0, 400)
             };
 
             // Set PacketLoss.
@@ -44,22 +44,22 @@ namespace EvteTo.Horizon.Agent.Performance.Providers
                 rawData.Networking.SecondaryTransportType.HasFlag(TransportTypes.UDP))
             {
                 // Gives a loss fraction from 0 to 0.0499.
-                rawData.Networking.PacketLoss = rnd.Next(0, 500) * 0.0001;
+                rawData.Networking.PacketLoss = random.Next(0, 500) * 0.0001;
             }
 
             // Throughput stays below the estimated bandwidth; when that bandwidth is 0, Next(0, 0)
             // returns 0.
-            rawData.Networking.Throughput = rnd.Next(0, (int)(rawData.Networking.EstimatedBandwidth.Value));
+            rawData.Networking.Throughput = random.Next(0, (int)(rawData.Networking.EstimatedBandwidth.Value));
 
-            float cpuUsage = (float)rnd.NextDouble();
+            float cpuUsage = (float)random.NextDouble();
 
             rawData.Encoder = new EncoderStatus
             {
                 Encoder = "NVIDIA H264",
                 SystemCPUUsage = cpuUsage,
-                CPUUsage = cpuUsage * (float)rnd.NextDouble(),
-                FramesPerSecond = (double)(rnd.Next(1, 100)),
-                AudioOn = rnd.NextDouble() > 0.5
+                CPUUsage = cpuUsage * (float)random.NextDouble(),
+                FramesPerSecond = random.Next(1, 100),
+                AudioOn = random.NextDouble() > 0.5
             };
 
             return true;

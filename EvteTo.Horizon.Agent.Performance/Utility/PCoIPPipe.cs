@@ -296,12 +296,12 @@ namespace EvteTo.Horizon.Agent.Performance.Utility
          // Update Network statistics (Bandwidth, PacketLoss, Latency)
          RX = CalculateDifferenceRate(data.counter_data.general_data.bytes_received, LastBytesReceived, (ulong)stopwatch.ElapsedMilliseconds);
          TX = CalculateDifferenceRate(data.counter_data.general_data.bytes_sent, LastBytesSent, (ulong)stopwatch.ElapsedMilliseconds);
-         EstimatedBandwidth = (double)data.counter_data.network_data.tx_bw_active_limit_kbitps;
-         PacketLoss = (double)data.counter_data.network_data.rx_packet_loss;
-         RoundTrip = (double)data.counter_data.network_data.round_trip_latency_ms;
+         EstimatedBandwidth = data.counter_data.network_data.tx_bw_active_limit_kbitps;
+         PacketLoss = data.counter_data.network_data.rx_packet_loss;
+         RoundTrip = data.counter_data.network_data.round_trip_latency_ms;
 
          // ImageCoding
-         FramesPerSecond = (double)data.counter_data.imaging_data.encoded_frames_per_sec;
+         FramesPerSecond = data.counter_data.imaging_data.encoded_frames_per_sec;
 
          // The new totals are saved only after both rates are computed, because they serve as the
          // baseline for the next call.

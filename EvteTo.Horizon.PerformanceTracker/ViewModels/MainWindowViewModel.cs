@@ -305,7 +305,7 @@ namespace EvteTo.Horizon.PerformanceTracker.ViewModels
         /// </summary>
         private void OnSessionChanged(object sender, EventArgs e)
         {
-            SafeDispatcher.SafeInvoke((DispatcherObject)null, () =>
+            SafeDispatcher.SafeInvoke(null, () =>
             {
                 if (sender is Session)
                 {
@@ -336,7 +336,7 @@ namespace EvteTo.Horizon.PerformanceTracker.ViewModels
         /// </summary>
         public void ShowOverview()
         {
-            SafeDispatcher.SafeBeginInvoke((DispatcherObject)null, () =>
+            SafeDispatcher.SafeBeginInvoke(null, () =>
             {
                 if (overviewWnd == null)
                 {

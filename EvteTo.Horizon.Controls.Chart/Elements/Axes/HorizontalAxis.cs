@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using EvteTo.Horizon.Controls.Chart.Elements.Axes;
 
 namespace EvteTo.Horizon.Controls.Chart.Elements.Axes
 {
@@ -14,7 +13,7 @@ namespace EvteTo.Horizon.Controls.Chart.Elements.Axes
       {
          Size size = base.MeasureOverride(availableSize);
          // Without an axis, the base measurement is returned unchanged.
-         if ((object)Axis == null)
+         if (Axis == null)
          {
             return size;
          }
