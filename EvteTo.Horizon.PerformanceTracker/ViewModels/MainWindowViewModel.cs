@@ -7,7 +7,6 @@ using System.Timers;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media;
-using System.Windows.Threading;
 using System.Windows.Resources;
 using System.Windows.Media.Imaging;
 using Timer = System.Timers.Timer;
